@@ -3,12 +3,15 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using HarmonyLib;
 using Il2CppInterop.Common;
 using Il2CppInterop.Runtime;
 using MelonLoader;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.UI;
+
+[assembly: MelonInfo(typeof(CustomTitles.CustomTitlesMod), "CustomTitles", "1.0.0", "CustomTitles")]
 
 namespace CustomTitles;
 
@@ -93,6 +96,35 @@ public partial class CustomTitlesMod : MelonMod
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     static void RegisterMenu() => MenuPage.Register();
+
+    /// hooks the target's method with the named prefix and postfix of the patch class; a method that
+    /// isn't there, or a patch that fails, is a warning and false
+    bool Patch(Type target, string method, string postfix, Type patches = null, string prefix = null)
+    {
+        patches ??= typeof(CustomTitlesMod);
+        try
+        {
+            var original = AccessTools.Method(target, method);
+            if (original == null)
+            {
+                Log.Warning($"{target.Name}.{method} not found");
+                return false;
+            }
+            // Two methods can share one native body; hooking it twice would run the patches twice.
+            var code = NativeCode(original);
+            if (code != nint.Zero && !HookedCode.Add(code))
+                return true;
+            HarmonyInstance.Patch(original, Hook(patches, prefix), Hook(patches, postfix));
+            return true;
+        }
+        catch (Exception e)
+        {
+            Log.Warning($"patching {target.Name}.{method}: {e.Message}");
+            return false;
+        }
+    }
+
+    static HarmonyMethod Hook(Type patches, string name) => name == null ? null : new HarmonyMethod(AccessTools.Method(patches, name));
 
     /// the jitted code address of an Il2CppInterop method (for per-instance native detours); zero when unavailable
     static nint NativeCode(MethodBase method)

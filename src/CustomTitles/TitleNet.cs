@@ -38,6 +38,48 @@ internal static class TitleNet
             new Action<ulong, FastBufferReader>(OnAll));
     }
 
+    // Each frame: follows the session, sends our title once per connection, and on the host sends
+    // the whole list again whenever a player joins or leaves.
+    internal static void Tick()
+    {
+        var nm = NetworkManager.Singleton;
+        if (nm == null || !nm.IsListening)
+        {
+            _registeredOn = null;
+            return;
+        }
+        if (UnityEngine.Time.time < _nextFailRetry) return;
+        try
+        {
+            var cmm = nm.CustomMessagingManager;
+            if (_registeredOn != nm || _messagingPtr != cmm.Pointer)
+            {
+                cmm.RegisterNamedMessageHandler(SetMessage, _onSet);
+                cmm.RegisterNamedMessageHandler(AllMessage, _onAll);
+                _registeredOn = nm;
+                _messagingPtr = cmm.Pointer;
+                _sentThisConnection = false;
+                _lastClientCount = -1;
+            }
+            if (!_sentThisConnection)
+            {
+                _sentThisConnection = true;
+                SendOwnTitle();
+            }
+            if (nm.IsServer && ConnectedCount(nm) != _lastClientCount)
+            {
+                _lastClientCount = ConnectedCount(nm);
+                Broadcast();
+            }
+        }
+        catch (Exception e)
+        {
+            // Tried again a little later, not every frame.
+            _nextFailRetry = UnityEngine.Time.time + 5f;
+            CustomTitlesMod.Log.Warning($"title sync: {e.Message}");
+        }
+    }
+
     // Titles are display-only, so an unknown player simply has none.
     internal static string TitleOf(ulong clientId) =>
         Titles.TryGetValue(clientId, out var t) ? t : "";
