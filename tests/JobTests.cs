@@ -11,8 +11,6 @@ using UnityEngine.UI;
 /// One test a job of shared/JOBS.md, through the example game as a player drives it.
 public class JobTests
 {
-    const string Typing = "SpellBrigade.Typing";
-
     [Fact]
     public void Load_CreatesPreferencesPatchesAndSaysReady()
     {
@@ -30,8 +28,7 @@ public class JobTests
         Play.Page();
         Assert.Contains("No custom titles yet.\n  Show Others' Custom Titles | On\n  Players without", Play.Screen);
         CustomTitlesMod.Add("Alpha");
-        CustomTitlesMod.Add("Beta");
-        CustomTitlesMod.SetActive("Beta");
+        Play.Wear("Beta");
         Assert.Matches(@"Add\n  Your titles\n  Alpha \| Delete\n  Beta \| wearing \| Delete\n  Show Others", Play.Screen);
     }
 
@@ -55,8 +52,7 @@ public class JobTests
     public void Delete_RemovesTheTitleAndTakesItOff()
     {
         Play.Fresh();
-        CustomTitlesMod.Add("Alpha");
-        CustomTitlesMod.SetActive("Alpha");
+        Play.Wear("Alpha");
         Play.Page();
         Play.Run("click Delete @ Alpha");
         Assert.Empty(CustomTitlesMod.Titles);
@@ -89,8 +85,7 @@ public class JobTests
     public void OwnPanel_ShowsTheWornTitleAndTheGameOne()
     {
         Play.Fresh();
-        CustomTitlesMod.Add("Alpha");
-        CustomTitlesMod.SetActive("Alpha");
+        Play.Wear("Alpha");
         Assert.Contains("own title: Alpha | Without the mod: Gladiator\n", Play.Screen);
         CustomTitlesMod.SetActive("");
         Assert.Contains("own title: Gladiator\n", Play.Screen);
@@ -101,8 +96,7 @@ public class JobTests
     {
         Play.Fresh();
         var peer = Play.Join();
-        CustomTitlesMod.Add("Alpha");
-        CustomTitlesMod.SetActive("Alpha");
+        Play.Wear("Alpha");
         Play.Send(peer, "CustomTitles.Set", Play.Frame("Beta"));
         Play.Until(() => Play.Screen.Contains("seat 0: Alpha\nseat 1: Beta"), peer);
 
@@ -130,8 +124,7 @@ public class JobTests
     public void Session_HostRelaysEveryTitleToEveryone()
     {
         Play.Fresh();
-        CustomTitlesMod.Add("Alpha");
-        CustomTitlesMod.SetActive("Alpha");
+        Play.Wear("Alpha");
         var heard = "";
         var peer = Play.Join(list => heard = list);
         // The list's order is not part of it.
@@ -154,15 +147,15 @@ public class JobTests
         var line = box.transform.Find("Line").GetComponent<Image>();
         Play.Run("focus", "key F10");
         Assert.Equal([false, false, false, true, true, true], Enumerable.Range(0, 6).Select(i => ui.actions[i].enabled));
-        Assert.Equal(true, AppDomain.CurrentDomain.GetData(Typing));
         Assert.Equal(new Color(0.95f, 0.76f, 0.31f), line.color);
-        Assert.Contains("menu:", Play.Screen);
+        Assert.Contains("menu:", Play.Screen); // the overlay stepped back from F10
         Assert.Equal(28f, box.textComponent.fontSize);
 
         Play.Run("click @ Show Others' Custom Titles");
         Assert.True(ui.actions[0].enabled);
-        Assert.Equal(false, AppDomain.CurrentDomain.GetData(Typing));
         Assert.Equal(0.2f, line.color.a);
+        Play.Run("key F10");
+        Assert.DoesNotContain("menu:", Play.Screen);
     }
 
     [Fact]

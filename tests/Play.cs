@@ -36,6 +36,12 @@ static class Play
         Game.Frame();
     }
 
+    internal static void Wear(string title)
+    {
+        CustomTitlesMod.Add(title);
+        CustomTitlesMod.SetActive(title);
+    }
+
     /// the menu open on the page with that title
     internal static void Page(string title = "Custom Titles")
     {

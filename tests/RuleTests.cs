@@ -26,8 +26,7 @@ public class RuleTests
     public void Host_KeepsTitlesToTheSenderReadsMalformedAsEmptyAndDropsLeavers()
     {
         Play.Fresh();
-        CustomTitlesMod.Add("Alpha");
-        CustomTitlesMod.SetActive("Alpha");
+        Play.Wear("Alpha");
         var peer = Play.Join();
         Play.Send(peer, "CustomTitles.Set", Play.Frame("0\tEvil"));
         Play.Until(() => TitleNet.TitleOf(1) == "0 Evil", peer);
