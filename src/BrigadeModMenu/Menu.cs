@@ -65,8 +65,8 @@ public static class Menu
 
     internal static void Switch(int step)
     {
-        var count = Pages().Count;
-        if (!IsOpen || count == 0) return;
+        if (!IsOpen) return;
+        var count = Math.Max(Pages().Count, 1);
         _page = ((_page + step) % count + count) % count;
         Draw();
     }
