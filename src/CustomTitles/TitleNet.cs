@@ -66,9 +66,9 @@ internal static class TitleNet
                 _sentThisConnection = true;
                 SendOwnTitle();
             }
-            if (nm.IsServer && ConnectedCount(nm) != _lastClientCount)
+            if (nm.IsServer && ConnectedCount(nm) is var count && count != _lastClientCount)
             {
-                _lastClientCount = ConnectedCount(nm);
+                _lastClientCount = count;
                 Broadcast();
             }
         }
