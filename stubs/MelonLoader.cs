@@ -114,8 +114,6 @@ public abstract class MelonPreferences_Entry(string identifier, string displayNa
     public string Identifier => identifier;
     public string DisplayName => displayName;
     public bool IsHidden => isHidden;
-    /// no MelonLoader member of this name is known; the entry itself stands for it
-    public MelonPreferences_Entry Raw => this;
     public abstract object BoxedValue { get; set; }
 }
 
