@@ -66,9 +66,7 @@ internal static class MenuPage
         return entries;
     }
 
-    // ---- Backpack row ---------------------------------------------------------
-
-    private static TMP_Text? _font;
+    // ---- Title input row ------------------------------------------------------
 
     // Row: [ type a title ][ Add ]. Built on the game's own text so the font,
     // colour and shader match everything else in the overlay.
