@@ -65,10 +65,9 @@ public partial class CustomTitlesMod : MelonMod
 
         // The ready message is logged only when every patch below succeeded.
         bool ok = true;
-        var add = nameof(OwnPanelPostfix);
         ok &= Patch(typeof(PlayerSeatPlayerDetailsPanel), "Show", nameof(SeatShowPostfix));
-        ok &= Patch(typeof(TitlePanelPlayerInfoDisplay), "Refresh", add);
-        ok &= Patch(typeof(TitlePanelPlayerInfoDisplay), "OnPlayerTitleIdChanged", add);
+        ok &= Patch(typeof(TitlePanelPlayerInfoDisplay), "Refresh", nameof(OwnPanelPostfix));
+        ok &= Patch(typeof(TitlePanelPlayerInfoDisplay), "OnPlayerTitleIdChanged", nameof(OwnPanelPostfix));
         ok &= Patch(typeof(TitleSelector), "UpdatePlayerTitle", nameof(GameTitlePickedPostfix));
         ok &= Patch(typeof(TitleSelector), nameof(TitleSelector.Configure), nameof(TitlesTab.ConfigurePostfix), typeof(TitlesTab));
         ok &= Patch(typeof(TitleSelector), nameof(TitleSelector.MakeInitialSelection),

@@ -58,10 +58,9 @@ internal static class MenuPage
         var entries = new List<ListEntry>();
         foreach (var title in CustomTitlesMod.Titles)
         {
-            var t = title; // each lambda holds its own copy
-            entries.Add(new ListEntry(t,
-                detail: t == CustomTitlesMod.Active ? "wearing" : null,
-                new MenuButton("Delete", () => CustomTitlesMod.Delete(t))));
+            entries.Add(new ListEntry(title,
+                detail: title == CustomTitlesMod.Active ? "wearing" : null,
+                new MenuButton("Delete", () => CustomTitlesMod.Delete(title))));
         }
         return entries;
     }
