@@ -125,8 +125,8 @@ internal static class MenuPage
         var nav = input.navigation;
         nav.mode = Navigation.Mode.None;
         input.navigation = nav;
-        // This is the same 40 that the placeholder promises.
-        input.characterLimit = 40;
+        // The same limit that Clean keeps and the placeholder promises.
+        input.characterLimit = CustomTitlesMod.MaxLength;
         // Typed tags show up as plain characters instead of styling the title.
         input.richText = false;
         // Escape keeps whatever was typed.
