@@ -104,9 +104,11 @@ namespace Unity.Netcode
             if (joined) _ids.Add(id);
             else _ids.Remove(id);
             ConnectedClientsIds = new(_ids);
-            if (IsServer)
-                foreach (var link in _links.Keys)
-                    Send(link, "", [.. _ids.SelectMany(BitConverter.GetBytes)]);
+            if (!IsServer)
+                return;
+            byte[] list = [.. _ids.SelectMany(BitConverter.GetBytes)];
+            foreach (var link in _links.Keys)
+                Send(link, "", list);
         }
 
         void Read(BinaryReader reader, ulong from, CustomMessagingManager session, Action closed) =>
@@ -165,8 +167,11 @@ namespace Unity.Netcode
             network.Send(clientId, messageName, messageStream.ToArray());
 
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream,
-            NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
-            network.Links.ForEach(id => network.Send(id, messageName, messageStream.ToArray()));
+            NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        {
+            var bytes = messageStream.ToArray();
+            network.Links.ForEach(id => network.Send(id, messageName, bytes));
+        }
 
         internal void Receive(ulong sender, string name, byte[] bytes)
         {
