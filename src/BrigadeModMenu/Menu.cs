@@ -66,8 +66,7 @@ public static class Menu
     internal static void Switch(int step)
     {
         if (!IsOpen) return;
-        var count = Math.Max(Pages().Count, 1);
-        _page = ((_page + step) % count + count) % count;
+        _page += step;
         Draw();
     }
 
@@ -103,10 +102,12 @@ public static class Menu
         var pages = Pages();
         if (pages.Count == 0)
         {
+            _page = 0;
             _heading!.text = "No pages";
             return;
         }
-        _page %= pages.Count;
+        // Wraps a switch past either end, and a page number beyond pages that went away.
+        _page = (_page % pages.Count + pages.Count) % pages.Count;
         _heading!.text = $"{pages[_page].Title}  ({_page + 1}/{pages.Count})";
         foreach (var draw in pages[_page].Rows) draw(_rows);
     }
